@@ -28,5 +28,15 @@ namespace ZalriLio.Tests
 			CompressorException ex = Assert.Throws<CompressorException>(() => compressor.Compress(_text));
 			Assert.Contains("42", ex.Message);
 		}
+
+		[Fact]
+		public void UncompressReportsTooSmallBufferAndBadData()
+		{
+			Compressor compressor = new Compressor();
+			byte[] compressed = compressor.Compress(_text);
+
+			Assert.Throws<CompressorException>(() => compressor.Uncompress(compressed, 10));
+			Assert.Throws<CompressorException>(() => compressor.Uncompress(_text, 2000));
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace ZalriLio.Compression.ZLib
 {
@@ -53,7 +54,9 @@ namespace ZalriLio.Compression.ZLib
 
 			// cLen goes in as the buffer capacity and comes back as the number of compressed bytes
 			// actually written.
-			int e = ZLibUtil.compress2(dest, ref cLen, source, sourceLength, (int)CompressionLevel);
+			CULong len = new CULong((uint) cLen);
+			int e = ZLibUtil.compress2(dest, ref len, source, new CULong((uint) sourceLength), (int)CompressionLevel);
+			cLen = (int) len.Value;
 			switch ((ReturnCode) e)
 				{
 				case ReturnCode.ZOk:
@@ -92,7 +95,9 @@ namespace ZalriLio.Compression.ZLib
 
 			// destLen comes back as the number of bytes actually inflated, which may be fewer than
 			// were allocated.
-			int rc = ZLibUtil.uncompress(dest, ref destLen, source, source.Length);
+			CULong len = new CULong((uint) destLen);
+			int rc = ZLibUtil.uncompress(dest, ref len, source, new CULong((uint) source.Length));
+			destLen = (int) len.Value;
 			switch ((ReturnCode) rc)
 				{
 				case ReturnCode.ZOk:

@@ -179,11 +179,11 @@ namespace ZalriLio.Compression.ZLib
 		/// <summary>
 		/// Available input data (in bytes)
 		/// </summary>
-		public ushort avail_in;
+		public uint avail_in;
 		/// <summary>
 		/// Total input bytes read
 		/// </summary>
-		public uint total_in;
+		public CULong total_in;
 		/// <summary>
 		/// Stream pointer to next output data 
 		/// </summary>
@@ -191,27 +191,43 @@ namespace ZalriLio.Compression.ZLib
 		/// <summary>
 		/// Available output data
 		/// </summary>
-		public ushort avail_out;
+		public uint avail_out;
 		/// <summary>
 		/// Total output bytes written to the output stream.
 		/// </summary>
-		public uint total_out;
+		public CULong total_out;
 		/// <summary>
 		/// Pointer to last error message
 		/// </summary>
 		public IntPtr msg;        
 		/// <summary>
+		/// Internal state of the library, not visible to applications
+		/// </summary>
+		public IntPtr state;
+		/// <summary>
+		/// Function used to allocate the internal state (zero for the default)
+		/// </summary>
+		public IntPtr zalloc;
+		/// <summary>
+		/// Function used to free the internal state (zero for the default)
+		/// </summary>
+		public IntPtr zfree;
+		/// <summary>
+		/// Private data object passed to zalloc and zfree
+		/// </summary>
+		public IntPtr opaque;
+		/// <summary>
 		/// Best guess about the data type - Binary or Text
 		/// </summary>
-		public short data_type;   
+		public int data_type;   
 		/// <summary>
 		/// Adler 32 value of the uncompressed data
 		/// </summary>
-		public uint adler; 
+		public CULong adler; 
 		/// <summary>
 		/// Reserved
 		/// </summary>
-		public uint reserved; 
+		public CULong reserved; 
 	};
 	#endregion
 }

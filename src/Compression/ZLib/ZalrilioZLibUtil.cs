@@ -30,13 +30,13 @@ namespace ZalriLio.Compression.ZLib
 		/// The imports take the length by reference: capacity going in, bytes used coming out.
 		/// </summary>
 		[DllImport("zlib1.dll")]
-		public static extern int compress( byte[] dest, ref int destLen, byte[] source, int sourceLen);
+		public static extern int compress( byte[] dest, ref CULong destLen, byte[] source, CULong sourceLen);
 
 		[DllImport("zlib1.dll")]
-		public static extern int compress2( byte[] dest, ref int destLen, byte[] source, int sourceLen, int level);
+		public static extern int compress2( byte[] dest, ref CULong destLen, byte[] source, CULong sourceLen, int level);
 
 		[DllImport("zlib1.dll")]
-		public static extern int uncompress( byte[] dest, ref int destLen, byte[] source, int sourceLen);
+		public static extern int uncompress( byte[] dest, ref CULong destLen, byte[] source, CULong sourceLen);
 		#endregion
 	}
 

@@ -125,8 +125,8 @@ namespace ZalriLio.IO
 
 			if (_isClosed) throw new IOException(_rm.GetString("ERR_CLOSED"));
 
-			// A position at or past the end gives a negative or zero count, so nothing is copied.
-			int noToRead = Math.Min(count, _buffer.Count - _position);
+			// A position at or past the end copies nothing and returns zero.
+			int noToRead = Math.Max(0, Math.Min(count, _buffer.Count - _position));
 
 			for (int i = 0; i < noToRead; i++)
 			{
@@ -170,13 +170,13 @@ namespace ZalriLio.IO
 					_position += (int) offset;
 					break;
 				case SeekOrigin.End:
-					// Offsets from End count from the last byte, not from Length: offset 0 on a
-					// 10-byte buffer gives position 9.
-					if (Length - 1 + offset < 0 || (CanWrite && Length - 1 + offset > Length) || (!CanWrite && Length - 1 + offset >= Length))
+					// Offsets from End count from Length: offset 0 on a 10-byte buffer gives
+					// position 10.
+					if (Length + offset < 0 || (CanWrite && Length + offset > Length) || (!CanWrite && Length + offset >= Length))
 					{
 						throw new IOException(_rm.GetString("ERR_OUTOFRANGE"));
 					}
-					_position = _buffer.Count + (int) offset - 1;
+					_position = _buffer.Count + (int) offset;
 					break;
                 default:
                     throw new IOException(String.Format(_rm.GetString("ERR_SEEKORIGIN"), origin));

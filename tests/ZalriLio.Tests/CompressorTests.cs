@@ -35,7 +35,8 @@ namespace ZalriLio.Tests
 			Compressor compressor = new Compressor();
 			byte[] compressed = compressor.Compress(_text);
 
-			Assert.Throws<CompressorException>(() => compressor.Uncompress(compressed, 10));
+			CompressorException tooSmall = Assert.Throws<CompressorException>(() => compressor.Uncompress(compressed, 10));
+			Assert.Contains("too small", tooSmall.Message);
 			Assert.Throws<CompressorException>(() => compressor.Uncompress(_text, 2000));
 		}
 	}

@@ -214,6 +214,7 @@ namespace ZalriLio.IO
 					_buffer.Add((byte) 0x00);
 				}
 			}
+			_hasBeenWritten = true;
 		}
 		#endregion
 
@@ -314,6 +315,8 @@ namespace ZalriLio.IO
 				// out as 256, 256 and 88.
 				_underlying.Write(buff, 0, Math.Min(256, count - i));
 			}
+			// A buffer shrunk by SetLength leaves no old bytes behind its end.
+			if (_underlying.CanSeek && _underlying.Length > _buffer.Count) _underlying.SetLength(_buffer.Count);
 
 			// reset the position to the end of the file
 			_position = _buffer.Count;

@@ -38,6 +38,13 @@ namespace ZalriLio.Tests
 			stream.Close();
 
 			Assert.Equal(new byte[] { 50, 1, 2, 3, 4, 5, 6, 7, 80, 90, 100, 110, 0, 0 }, underlying.ToArray());
+
+			// shrinking drops the tail of the underlying stream too
+			underlying = _underlying();
+			stream = new SeekableBufferingStream(underlying);
+			stream.SetLength(4);
+			stream.Close();
+			Assert.Equal(new byte[] { 0, 1, 2, 3 }, underlying.ToArray());
 		}
 
 		[Fact]

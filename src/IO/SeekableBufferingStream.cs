@@ -110,13 +110,13 @@ namespace ZalriLio.IO
 		public override int Read(byte[] buffer, int offset, int count)
 		{
 			// sanity check the arguments
-			if(offset + count > buffer.Length ) 
-			{
-				throw new ArgumentException(string.Format(_rm.GetString("ERR_EXCEEDSLENGTH"), offset, count, buffer.Length )); 
-			}
 			if(buffer == null) 
 			{
 				throw new ArgumentNullException(_rm.GetString("ERR_BUFFERNULL"));
+			}
+			if(offset + count > buffer.Length ) 
+			{
+				throw new ArgumentException(string.Format(_rm.GetString("ERR_EXCEEDSLENGTH"), offset, count, buffer.Length )); 
 			}
 			if(offset < 0 || count < 0) 
 			{
@@ -156,14 +156,14 @@ namespace ZalriLio.IO
 			{
 				case SeekOrigin.Begin:
 					// seek from the start
-					if (offset < 0 || (CanWrite && offset > Length) || (!CanWrite && offset >= Length))
+					if (offset < 0 || offset > Length)
 					{
 						throw new IOException(_rm.GetString("ERR_OUTOFRANGE"));
 					}
 					_position = (int) offset;
 					break;
 				case SeekOrigin.Current:
-					if (_position + offset < 0 || (CanWrite && _position + offset > Length) || (!CanWrite && _position + offset >= Length))
+					if (_position + offset < 0 || _position + offset > Length)
 					{
 						throw new IOException(_rm.GetString("ERR_OUTOFRANGE"));
 					}
@@ -172,7 +172,7 @@ namespace ZalriLio.IO
 				case SeekOrigin.End:
 					// Offsets from End count from Length: offset 0 on a 10-byte buffer gives
 					// position 10.
-					if (Length + offset < 0 || (CanWrite && Length + offset > Length) || (!CanWrite && Length + offset >= Length))
+					if (Length + offset < 0 || Length + offset > Length)
 					{
 						throw new IOException(_rm.GetString("ERR_OUTOFRANGE"));
 					}
@@ -221,13 +221,13 @@ namespace ZalriLio.IO
 		#region Write(...)
 		public override void Write(byte[] buffer, int offset, int count)
 		{
-			if(offset + count > buffer.Length ) 
-			{
-				throw new ArgumentException(string.Format(_rm.GetString("ERR_EXCEEDSLENGTH"), offset, count, buffer.Length )); 
-			}
 			if(buffer == null) 
 			{
 				throw new ArgumentNullException(_rm.GetString("ERR_BUFFERNULL"));
+			}
+			if(offset + count > buffer.Length ) 
+			{
+				throw new ArgumentException(string.Format(_rm.GetString("ERR_EXCEEDSLENGTH"), offset, count, buffer.Length )); 
 			}
 			if(offset < 0 || count < 0) 
 			{
@@ -235,6 +235,8 @@ namespace ZalriLio.IO
 			}
 			if (!CanWrite) throw new NotSupportedException(_rm.GetString("ERR_NOTWRITEABLE"));
 			if (_isClosed) throw new IOException(_rm.GetString("ERR_CLOSED"));
+			// A position past the end is first padded with zero bytes up to it.
+			if (_position > _buffer.Count) SetLength(_position);
 
 			for (int i = 0; i < count; i++)
 			{
@@ -256,6 +258,7 @@ namespace ZalriLio.IO
 		{
 			if (_isClosed) throw new IOException(_rm.GetString("ERR_CLOSED"));
 			if (!CanWrite) throw new NotSupportedException(_rm.GetString("ERR_NOTWRITEABLE"));
+			if (_position > _buffer.Count) SetLength(_position);
 
 			if (_position < _buffer.Count)
 			{

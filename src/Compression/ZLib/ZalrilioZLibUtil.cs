@@ -275,6 +275,11 @@ namespace ZalriLio.Compression.ZLib
 
                 // load the unmanaged library and store a reference to it.
                 _hModule = LoadLibrary(_tempDirFile);
+                if (_hModule == IntPtr.Zero)
+                {
+                    _cleanup();
+                    throw new ZLibException(String.Format(_rm.GetString("ERR_LOADFAILED"), _tempDirFile));
+                }
 
                 // One handler is kept so the same delegate can be unsubscribed from both events.
                 _handler = new System.EventHandler(_cleanup);

@@ -222,8 +222,8 @@ namespace ZalriLio.Compression.ZLib
 			if (this.HasDataToCompress)
 				{
 				byte[] cdata = m_Compressor.Compress(m_ChunkBuffer, m_WritePos);
-				m_Writer.Write((int) m_WritePos);
-				m_Writer.Write((int) cdata.Length);
+				m_Writer.Write(m_WritePos);
+				m_Writer.Write(cdata.Length);
 				m_Writer.Write(cdata);
 				m_WritePos = m_ReadPos = 0;
 				}
@@ -341,10 +341,7 @@ namespace ZalriLio.Compression.ZLib
 				}
 
 			int b = m_ChunkBuffer[m_ReadPos++];
-			if (b != -1)
-				{
-				_position++;
-				}
+			_position++;
 			return b;
 			}
 

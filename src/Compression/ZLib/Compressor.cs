@@ -55,9 +55,9 @@ namespace ZalriLio.Compression.ZLib
 			// cLen goes in as the buffer capacity and comes back as the number of compressed bytes
 			// actually written.
 			CULong len = new CULong((uint) cLen);
-			int e = ZLibUtil.compress2(dest, ref len, source, new CULong((uint) sourceLength), (int)CompressionLevel);
+			int rc = ZLibUtil.compress2(dest, ref len, source, new CULong((uint) sourceLength), (int)CompressionLevel);
 			cLen = (int) len.Value;
-			switch ((ReturnCode) e)
+			switch ((ReturnCode) rc)
 				{
 				case ReturnCode.ZOk:
 					// resize
@@ -76,8 +76,7 @@ namespace ZalriLio.Compression.ZLib
 					// native call accepts is reported here.
 					throw new CompressorException(String.Format(_rm.GetString("ERR_COMPRESSSTREAM"), CompressionLevel.ToString()));
 				default:
-					ReturnCode ec = ((ReturnCode) e);
-					throw new CompressorException(String.Format(_rm.GetString("ERR_RETURNCODE"), source.Length, ec.ToString()));
+					throw new CompressorException(String.Format(_rm.GetString("ERR_RETURNCODE"), source.Length, (ReturnCode) rc));
 				}
 		}
 
@@ -117,8 +116,7 @@ namespace ZalriLio.Compression.ZLib
 				case ReturnCode.ZDataError:
 					throw new CompressorException(String.Format(_rm.GetString("ERR_UNCOMPRESSDATA"), source.Length, destLen));
 				default:
-					ReturnCode ec = ((ReturnCode) rc);
-					throw new CompressorException(String.Format(_rm.GetString("ERR_UNCOMPRESSRETURNCODE"), source.Length, dest.Length, ec));
+					throw new CompressorException(String.Format(_rm.GetString("ERR_UNCOMPRESSRETURNCODE"), source.Length, dest.Length, (ReturnCode) rc));
 				}
 		}
 	}

@@ -95,7 +95,7 @@ namespace ZalriLio.Compression.ZLib
 		/// <summary>
 		/// No flush.
 		/// </summary>
-		ZNoFlush	   = Constants.ZNull,
+		ZNoFlush	   = 0,
 		/// <summary>
 		/// Partial flush.
 		/// </summary>
@@ -127,7 +127,7 @@ namespace ZalriLio.Compression.ZLib
 		/// <summary>
 		/// Everything went according to plan.
 		/// </summary>
-		ZOk				= Constants.ZNull,
+		ZOk				= 0,
 		/// <summary>
 		/// stream end (...if this is not the last stream to process!)
 		/// </summary>

@@ -25,7 +25,7 @@ namespace ZalriLio.Compression.ZLib
 			NativeLibraryManager.LoadZLib();
 		}
 
-		#region ZLib Libary import declarations
+		#region ZLib Library import declarations
 		/// <summary>
 		/// The imports take the length by reference: capacity going in, bytes used coming out.
 		/// </summary>
@@ -338,13 +338,13 @@ namespace ZalriLio.Util
 
 			// A single Read may return fewer bytes than asked; the result is then cut down to what
 			// was actually read.
-			int bytesReadF = fs.Read(bytes, 0, (int)fileLength);
+			int bytesRead = fs.Read(bytes, 0, (int)fileLength);
 
-			if (bytesReadF < fileLength)
+			if (bytesRead < fileLength)
 			{
-				byte[] newBytes = new byte[bytesReadF];
+				byte[] newBytes = new byte[bytesRead];
 
-				Array.Copy(bytes, 0, newBytes, 0, bytesReadF);
+				Array.Copy(bytes, 0, newBytes, 0, bytesRead);
 
 				bytes = newBytes;
 			}

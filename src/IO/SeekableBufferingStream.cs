@@ -81,7 +81,7 @@ namespace ZalriLio.IO
 			{
 				if (_isClosed) throw new IOException(_rm.GetString("ERR_CLOSED"));
 				// Count is an int, so widening it to long keeps the value.
-				return _buffer.Count; // the cast to long shouldn't alter the value.
+				return _buffer.Count;
 			}
 		}
 

@@ -1,8 +1,6 @@
 using System;
 using System.Resources;
 using System.IO;
-using ZalriLio.IO;
-using ZalriLio.Util;
 
 namespace ZalriLio.Compression.ZLib
 {

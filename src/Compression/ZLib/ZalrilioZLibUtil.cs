@@ -1,6 +1,4 @@
 using System;
-using ZalriLio.Util;
-using ZalriLio.IO;
 using System.IO;
 using System.Reflection;
 using System.Resources;
